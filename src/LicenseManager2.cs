@@ -104,12 +104,12 @@ public class LicenseManager2 : IVersionProbe
 		get { return _SerialNumber; }
 	}
 
-	public string DeviceType
+	public string HardwareCode
 	{
 		get { return _deviceType; }
 	}
 
-	public string DeviceTypeDisplayName
+	public string Family
 	{
 		get { return _deviceTypeDisplayName; }
 	}
@@ -139,6 +139,14 @@ public class LicenseManager2 : IVersionProbe
 
 		// Unknown components report 0.0.0, which compares below any real version.
 		return new Version(0, 0, 0);
+	}
+
+	/// <summary>
+	/// Releases the components this device holds
+	/// </summary>
+	public void Dispose()
+	{
+		Components.Clear();
 	}
 
 	/// <summary>

@@ -138,7 +138,7 @@ public class TabletDetector : IVersionProbe
 			return this.productId;
 		}
 	}
-	public string ModelName
+	public string HardwareCode
 	{
 		get
 		{
@@ -160,7 +160,7 @@ public class TabletDetector : IVersionProbe
 			return this.modelName;
 		}
 	}
-	public string DeviceClass
+	public string Family
 	{
 		get
 		{
@@ -215,7 +215,7 @@ public class TabletDetector : IVersionProbe
 			return this.serialNumber;
 		}
 	}
-	public string DefaultProfile
+	public string LicensingMethod
 	{
 		get
 		{
@@ -300,7 +300,7 @@ public class TabletDetector : IVersionProbe
 		// most once per process.
 		if (!genericTabletChecked)
 		{
-			isGenericTablet = StaticHolder181.c();
+			isGenericTablet = LicenseHelper.HasValidLicense();
 			genericTabletChecked = true;
 		}
 		return isGenericTablet;
@@ -416,7 +416,7 @@ public class TabletDetector : IVersionProbe
 			System.Version version = null;
 			// If the registry lookup was skipped or failed, basePath stays empty and
 			// target_version_location is checked as given, relative to the current directory.
-			if (File.Exists(basePath + target_version_location) && StaticHolder0122.c(basePath + target_version_location, ref version))
+			if (File.Exists(basePath + target_version_location) && FileVersionScanner.GetFileVersion(basePath + target_version_location, ref version))
 			{
 				return version;
 			}
@@ -683,7 +683,7 @@ public class TabletDetector : IVersionProbe
 					if (File.Exists(path))
 					{
 						System.Version version = null;
-						if (StaticHolder0122.c(path, ref version))
+						if (FileVersionScanner.GetFileVersion(path, ref version))
 						{
 							return version;
 						}

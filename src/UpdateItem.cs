@@ -127,7 +127,7 @@ public class UpdateItem : IComparable
 
         // All three strings are empty when no location node exists; the device decides what that
         // yields.
-        this.ReleaseVersion = device.GetInstalledVersion(targetType, targetValue, targetRegistryBasedKey);
+        this.ReleaseVersion = device.GetTargetVersion(targetType, targetValue, targetRegistryBasedKey);
     }
 
     public int CompareTo(object o)
