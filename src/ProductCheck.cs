@@ -59,7 +59,7 @@ public class ProductCheck
     {
         if (xmlProductNode.SelectSingleNode("error") != null)
         {
-            throw new LoggedException(FileLogger.LogType.ERROR, string.Format("Xml Error returned from updates check {0}", xmlProductNode.OwnerDocument.OuterXml));
+            throw new Brimeto.IMNotifier.UserInfoException(FileLogger.LogType.ERROR, string.Format("Xml Error returned from updates check {0}", xmlProductNode.OwnerDocument.OuterXml));
         }
 
         // Reset before loading so that if parsing throws, HasUpdates returns false rather than

@@ -8,11 +8,11 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        UpdateNotifierForm.SingleInstanceMutexName = "BrimetoIMNotifier_SingleInstanceMutex";
-        UpdateNotifierForm.UpdateServerUrl = "https://updates.example/notifier/";
-        UpdateNotifierForm.PublisherName = "Brimeto";
-        UpdateNotifierForm.NotifierTitle = "Brimeto Installation Manager 4.0";
-        UpdateNotifierForm.ManagedProductName = "Brimeto Installation Manager";
-        UpdateNotifierForm.Start();
+        UpdateInstaller.MutexId = "BrimetoIMNotifier_SingleInstanceMutex";
+        UpdateInstaller.UpdatesServer = "https://updates.example/notifier/";
+        UpdateInstaller.CompanyName = "Brimeto";
+        UpdateInstaller.NotifierTitle = "Brimeto Installation Manager 4.0";
+        UpdateInstaller.InstallerApplicationName = "Brimeto Installation Manager";
+        UpdateInstaller.RunInstaller();
     }
 }

@@ -18,8 +18,8 @@ public class UpdateChecker
     public UpdateChecker()
     {
         this.m_Devices[(int)DeviceSlot.First] = null;
-        this.m_Devices[(int)DeviceSlot.Receiver] = new LicenseManager2(LicenseManager.LoadLicenseXml(), LicenseManager.GetSerialNumberText(), "Receiver");
-        this.m_Devices[(int)DeviceSlot.Standard] = new LicenseManager2(LicenseManager.LoadLicenseXml(), LicenseManager.GetSerialNumberText(), "Standard");
+        this.m_Devices[(int)DeviceSlot.Receiver] = new LicenseManager2(CommandLineArguments.ConfigFilename(), CommandLineArguments.LocalUpdatesFilename(), "Receiver");
+        this.m_Devices[(int)DeviceSlot.Standard] = new LicenseManager2(CommandLineArguments.ConfigFilename(), CommandLineArguments.LocalUpdatesFilename(), "Standard");
         this.m_Devices[(int)DeviceSlot.Tray] = new TabletDetector();
         this.m_Devices[(int)DeviceSlot.End] = null;
     }

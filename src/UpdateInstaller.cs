@@ -8,6 +8,7 @@ internal class UpdateInstaller
 	private static string s_updatesServer = null;
 	private static string s_installerPath = null;
 	private static string s_installerApplicationName = null;
+	private static string s_notifierTitle = null;
 	private static Mutex s_singleAppMutex = null;
 	private static string s_installedExePath = null;
 	private static string s_programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
@@ -19,6 +20,7 @@ internal class UpdateInstaller
 	public static string UpdatesServer { get => s_updatesServer; set => s_updatesServer = value; }
 	public static string InstallerPath { get => s_installerPath; set => s_installerPath = value; }
 	public static string InstallerApplicationName { get => s_installerApplicationName; set => s_installerApplicationName = value; }
+	public static string NotifierTitle { get => s_notifierTitle; set => s_notifierTitle = value; }
 
 	private static bool IsInitialized(out string firstDataFile)
 	{
