@@ -445,11 +445,11 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
         }
     }
     /// <summary>
-    /// The form has no visible role. The tray icon carries all of the interface, so the form closes
-    /// as soon as it is shown.
+    /// The form has no visible role. The tray icon carries all of the interface, so the form hides
+    /// as soon as it is shown and stays open, which keeps the program and its icon running.
     /// </summary>
     private void OnFormShown(object sender, EventArgs e)
     {
-        Close();
+        Hide();
     }
 }
