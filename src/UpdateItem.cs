@@ -36,8 +36,8 @@ public class UpdateItem : IComparable
     }
 
     /// <summary>
-    /// True when the installed version is at or below the target, e.g. installed 1.2 with target
-    /// 1.3 gives true.
+    /// True when the installed (target) version is at or above the release, e.g. installed 1.3 with
+    /// release 1.2 gives true, and installed 1.2 with release 1.3 gives false.
     /// </summary>
     public bool IsApplicable
     {
@@ -86,14 +86,14 @@ public class UpdateItem : IComparable
             }
         }
 
-        // With no version node the target is 0.0, so only an installed version of 0.0 counts as
+        // With no version node the release is 0.0, so every installed version counts as
         // applicable.
-        this.TargetVersion = new Version();
+        this.ReleaseVersion = new Version();
         if (versionNode != null)
         {
             // Version's constructor throws on text that is not a dotted version, and that failure
             // propagates out of the constructor.
-            this.TargetVersion = new Version(versionNode.InnerText);
+            this.ReleaseVersion = new Version(versionNode.InnerText);
         }
 
         targetValue = "";
@@ -127,7 +127,7 @@ public class UpdateItem : IComparable
 
         // All three strings are empty when no location node exists; the device decides what that
         // yields.
-        this.ReleaseVersion = device.GetTargetVersion(targetType, targetValue, targetRegistryBasedKey);
+        this.TargetVersion = device.GetTargetVersion(targetType, targetValue, targetRegistryBasedKey);
     }
 
     public int CompareTo(object o)
