@@ -98,12 +98,11 @@ public class ProductCheck
 
     private void LoadInstalls(System.Xml.XmlNode productNode)
     {
+        // Applicable installs of both paths are gathered, so this is cleared once.
+        this.m_ApplicableInstalls.Clear();
         foreach (string key in this.m_LatestRequiredTree.Keys)
         {
             this.m_LatestRequiredTree[key].Clear();
-            // This runs on every key, so applicable installs from the first path are wiped on the
-            // second pass; only the last key's applicable items remain.
-            this.m_ApplicableInstalls.Clear();
 
             System.Xml.XmlNodeList xmlList = productNode.SelectNodes(key);
             if (xmlList == null)
