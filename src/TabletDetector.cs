@@ -664,7 +664,11 @@ public class TabletDetector : IVersionProbe
 					FileLogger.Write(FileLogger.LogType.ERROR, "Not enough elements in the registry path, reg=" + target_version_additional_registry_path);
 				}
 			}
-			File.Exists(languagePath + target_version_location);
+			System.Version version = null;
+			if (File.Exists(languagePath + target_version_location) && FileVersionScanner.GetFileVersion(languagePath + target_version_location, ref version))
+			{
+				return version;
+			}
 		}
 		return new System.Version("0.0.0.0");
 	}

@@ -13,6 +13,7 @@ public class VersionProbeTests
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(NotifierSetup.ProbeKey))
         {
             key.SetValue("InstallDir", Path.GetDirectoryName(NotifierSetup.NotifierExePath));
+            key.SetValue("LanguageDir", Path.GetDirectoryName(NotifierSetup.NotifierExePath));
             key.SetValue("ExePath", "\"" + NotifierSetup.NotifierExePath + "\"");
             key.SetValue("Version", "3.4.5");
         }
@@ -20,6 +21,7 @@ public class VersionProbeTests
 
     [Theory]
     [InlineData("local_path", "Notifier.exe", ProbePath + "InstallDir", "1.0.0.0")]
+    [InlineData("local_language", "Notifier.exe", ProbePath + "LanguageDir", "1.0.0.0")]
     [InlineData("local_registry", ProbePath + "ExePath", "", "1.0.0.0")]
     [InlineData("local_registry_version", ProbePath + "Version", "", "3.4.5")]
     [InlineData("local_registry_version", ProbePath + "Missing", "", "0.0.0.0")]
