@@ -7,8 +7,7 @@ internal class LicenseHelper
 {
     public static string DisplayDateFormat
     {
-        // "mmm" is minutes padded to three digits, e.g. 09:05 shows as "09:005".
-        get { return "yyyy MMM dd, HH:mmm"; }
+        get { return "yyyy MMM dd, HH:mm"; }
     }
 
     public static DateTime CurrentTime
