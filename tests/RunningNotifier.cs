@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -6,37 +7,66 @@ using Microsoft.Win32;
 using Xunit;
 
 /// <summary>
-/// Runs the notifier's form in a message loop of its own, as UpdateInstaller.RunInstaller does.
+/// Runs the notifier's form in a message loop, as UpdateInstaller.RunInstaller does. Mono posts every
+/// asynchronous completion to the first thread that ran Windows Forms, so all forms run on one thread.
 /// </summary>
 internal sealed class RunningNotifier
 {
-    private readonly Thread thread;
+    private static readonly BlockingCollection<Action> uiWork = StartUiThread();
     private readonly ManualResetEventSlim shown = new ManualResetEventSlim();
+    private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
     private UpdateNotifierForm form;
 
     public RunningNotifier()
     {
         // Every Windows has this value; the form's constructor reads it.
         Registry.SetValue(@"HKEY_CURRENT_USER\Control Panel\Mouse", "DoubleClickSpeed", "500");
-        this.thread = new Thread(() =>
+        uiWork.Add(() =>
         {
             this.form = new UpdateNotifierForm();
             this.form.Shown += (sender, e) => this.shown.Set();
             Application.Run(this.form);
+            this.ended.Set();
         });
-        this.thread.SetApartmentState(ApartmentState.STA);
-        this.thread.Start();
         Assert.True(this.shown.Wait(20000));
+    }
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (Action action in work.GetConsumingEnumerable())
+            {
+                action();
+            }
+        });
+        thread.IsBackground = true;
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
     }
 
     public bool HasEnded(int milliseconds)
     {
-        return this.thread.Join(milliseconds);
+        return this.ended.Wait(milliseconds);
     }
 
     public T Field<T>(string name)
     {
         return (T)typeof(UpdateNotifierForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.form);
+    }
+
+    public void SetField(string name, object value)
+    {
+        typeof(UpdateNotifierForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.form, value);
+    }
+
+    /// <summary>Calls one of the form's event handlers (the timer tick, the icon's double-click) and waits for it.</summary>
+    public void Raise(string handler)
+    {
+        MethodInfo method = typeof(UpdateNotifierForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
+        this.form.Invoke((Action)(() => method.Invoke(this.form, new object[] { null, EventArgs.Empty })));
     }
 
     /// <summary>Clicks an item of the tray icon's menu, on the form's thread.</summary>
