@@ -62,13 +62,12 @@ public class NotifierFormTests
             notifier.Raise("OnCheckTimerTick");
             NotifierSetup.WaitForLog("Latest entitled");
             Assert.Equal(3600000, timer.Interval);
-            notifier.Raise("OnCheckTimerTick");
-            Assert.NotNull(Registry.GetValue(@"HKEY_CURRENT_USER\" + NotifierSetup.SettingsKey, "LastCheckTicks", null));
             File.Delete(NotifierSetup.LogPath);
 
-            // The last check was just now and CheckIntervalInMinutes is not set: not due.
+            // The pass stored its time just now and CheckIntervalInMinutes is not set: not due.
             notifier.Raise("OnCheckTimerTick");
             Assert.DoesNotContain(Tablet, NotifierSetup.ReadLog());
+            Assert.NotNull(Registry.GetValue(@"HKEY_CURRENT_USER\" + NotifierSetup.SettingsKey, "LastCheckDateTimeUTC", null));
 
             Registry.SetValue(@"HKEY_CURRENT_USER\" + NotifierSetup.SettingsKey, "CheckIntervalInMinutes", 5);
             notifier.Raise("OnCheckTimerTick");
