@@ -35,11 +35,11 @@ public class PackageInfo
 
     public void ParseNode(System.Xml.XmlNode node)
     {
-        // Node must not be null; the absence of a package element is not handled here.
-        System.Xml.XmlNode number = node.SelectSingleNode("number");
-        System.Xml.XmlNode description = node.SelectSingleNode("description");
-        System.Xml.XmlNode systemversion = node.SelectSingleNode("systemversion");
-        System.Xml.XmlNode productdescription = node.SelectSingleNode("productdescription");
+        // A null node, for an absent package element, leaves every field empty like a missing child.
+        System.Xml.XmlNode number = node?.SelectSingleNode("number");
+        System.Xml.XmlNode description = node?.SelectSingleNode("description");
+        System.Xml.XmlNode systemversion = node?.SelectSingleNode("systemversion");
+        System.Xml.XmlNode productdescription = node?.SelectSingleNode("productdescription");
 
         if (number != null)
         {

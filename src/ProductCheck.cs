@@ -138,7 +138,7 @@ public class ProductCheck
 
     private void LoadPackages(System.Xml.XmlNode productNode)
     {
-        // If a package node is absent, ParseNode receives null.
+        // If a package node is absent, ParseNode receives null and leaves the package empty.
         System.Xml.XmlNode packageNode = productNode.SelectSingleNode("latest_entitled/package");
         this.EntitledPackage = new PackageInfo();
         this.EntitledPackage.ParseNode(packageNode);

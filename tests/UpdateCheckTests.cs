@@ -70,6 +70,17 @@ public class UpdateCheckTests
     }
 
     [Fact]
+    public void ProductWithoutPackagesStillAnnouncesItsInstalls()
+    {
+        var checker = CheckerOnTablet("1.2");
+
+        checker.LoadChecks(Answer("<latest_entitled>" + Install("Tools", 1, "1.3") + "</latest_entitled>"));
+
+        Assert.Equal("Tools", checker.GetEntitledInstalls().Single().TrayNotification);
+        Assert.Equal("", checker.GetServerPackages()[0].SystemVersion);
+    }
+
+    [Fact]
     public void ErrorNodeInTheAnswerThrowsAnError()
     {
         var checker = CheckerOnTablet("1.0");
