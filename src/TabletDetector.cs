@@ -231,9 +231,8 @@ public class TabletDetector : IVersionProbe
 			key.Close();
 			if (value != null)
 			{
-				// The cast throws InvalidCastException unless the value is a REG_DWORD. A value of
-				// any type other than 1 means no override.
-				return (int)value == 1;
+				// Only a REG_DWORD of 1 is an override; any other value or type means no override.
+				return value is int && (int)value == 1;
 			}
 		}
 		return false;
@@ -247,7 +246,7 @@ public class TabletDetector : IVersionProbe
 			key.Close();
 			if (value != null)
 			{
-				return (int)value == 1;
+				return value is int && (int)value == 1;
 			}
 		}
 		return false;
@@ -261,7 +260,7 @@ public class TabletDetector : IVersionProbe
 			key.Close();
 			if (value != null)
 			{
-				return (int)value == 1;
+				return value is int && (int)value == 1;
 			}
 		}
 		return false;
@@ -275,7 +274,7 @@ public class TabletDetector : IVersionProbe
 			key.Close();
 			if (value != null)
 			{
-				return (int)value == 1;
+				return value is int && (int)value == 1;
 			}
 		}
 		return false;
@@ -289,7 +288,7 @@ public class TabletDetector : IVersionProbe
 			key.Close();
 			if (value != null)
 			{
-				return (int)value == 1;
+				return value is int && (int)value == 1;
 			}
 		}
 		return false;
@@ -321,7 +320,7 @@ public class TabletDetector : IVersionProbe
 					// HKEY_LOCAL_MACHINE, subkey "Software\A" and value "InstallDir". Replace
 					// removes every occurrence of the hive prefix, not only the leading one.
 					string subKeyPath = target_version_additional_registry_path.Replace(parts[0] + "\\", "");
-					subKeyPath = subKeyPath.Remove(subKeyPath.LastIndexOf('\\'));
+					subKeyPath = subKeyPath.Remove(Math.Max(subKeyPath.LastIndexOf('\\'), 0));
 					RegistryKey key = null;
 					try
 					{
@@ -426,11 +425,10 @@ public class TabletDetector : IVersionProbe
 			string[] parts = target_version_location.Split(new char[] { '\\' });
 			if (parts.Length >= 2)
 			{
-				// With exactly two parts, such as "HKEY_CURRENT_USER\Ver", the subkey becomes
-				// "Ver" and has no backslash, so LastIndexOf returns -1 and Remove throws
-				// ArgumentOutOfRangeException. The parts.Length check does not prevent this.
+				// With exactly two parts, such as "HKEY_CURRENT_USER\Ver", the subkey is empty and
+				// the value is read from the hive itself.
 				string subKeyPath = target_version_location.Replace(parts[0] + "\\", "");
-				subKeyPath = subKeyPath.Remove(subKeyPath.LastIndexOf('\\'));
+				subKeyPath = subKeyPath.Remove(Math.Max(subKeyPath.LastIndexOf('\\'), 0));
 				RegistryKey primaryKey = null;
 				RegistryKey fallbackKey = null;
 				try
@@ -515,7 +513,7 @@ public class TabletDetector : IVersionProbe
 			if (parts.Length >= 2)
 			{
 				string subKeyPath = target_version_location.Replace(parts[0] + "\\", "");
-				subKeyPath = subKeyPath.Remove(subKeyPath.LastIndexOf('\\'));
+				subKeyPath = subKeyPath.Remove(Math.Max(subKeyPath.LastIndexOf('\\'), 0));
 				RegistryKey primaryKey = null;
 				RegistryKey fallbackKey = null;
 				try
@@ -597,7 +595,7 @@ public class TabletDetector : IVersionProbe
 				if (parts.Length >= 2)
 				{
 					string subKeyPath = target_version_additional_registry_path.Replace(parts[0] + "\\", "");
-					subKeyPath = subKeyPath.Remove(subKeyPath.LastIndexOf('\\'));
+					subKeyPath = subKeyPath.Remove(Math.Max(subKeyPath.LastIndexOf('\\'), 0));
 					RegistryKey key = null;
 					try
 					{
@@ -704,7 +702,9 @@ public class TabletDetector : IVersionProbe
 			object value = key.GetValue(valueName);
 			if (value != null)
 			{
-				return new System.Version(value.ToString());
+				// Text that is not a dotted version, such as "5", gives null, so the fallback is read.
+				System.Version version;
+				return System.Version.TryParse(value.ToString(), out version) ? version : null;
 			}
 		}
 		return null;

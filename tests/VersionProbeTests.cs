@@ -16,7 +16,12 @@ public class VersionProbeTests
             key.SetValue("LanguageDir", Path.GetDirectoryName(NotifierSetup.NotifierExePath));
             key.SetValue("ExePath", "\"" + NotifierSetup.NotifierExePath + "\"");
             key.SetValue("Version", "3.4.5");
+            key.SetValue("Single", "5");
         }
+        // Paths of only a hive and a value name read the hive itself.
+        Registry.CurrentUser.SetValue("BrimetoTestsDir", Path.GetDirectoryName(NotifierSetup.NotifierExePath));
+        Registry.CurrentUser.SetValue("BrimetoTestsExe", NotifierSetup.NotifierExePath);
+        Registry.CurrentUser.SetValue("BrimetoTestsVersion", "3.4.5");
     }
 
     [Theory]
@@ -25,6 +30,11 @@ public class VersionProbeTests
     [InlineData("local_registry", ProbePath + "ExePath", "", "1.0.0.0")]
     [InlineData("local_registry_version", ProbePath + "Version", "", "3.4.5")]
     [InlineData("local_registry_version", ProbePath + "Missing", "", "0.0.0.0")]
+    [InlineData("local_registry_version", ProbePath + "Single", "", "0.0.0.0")]
+    [InlineData("local_path", "Notifier.exe", @"HKEY_CURRENT_USER\BrimetoTestsDir", "1.0.0.0")]
+    [InlineData("local_language", "Notifier.exe", @"HKEY_CURRENT_USER\BrimetoTestsDir", "1.0.0.0")]
+    [InlineData("local_registry", @"HKEY_CURRENT_USER\BrimetoTestsExe", "", "1.0.0.0")]
+    [InlineData("local_registry_version", @"HKEY_CURRENT_USER\BrimetoTestsVersion", "", "3.4.5")]
     public void TabletDetectorReadsTheInstalledVersionWhereTheInstallNamesIt(string type, string location, string registry, string expected)
     {
         Assert.Equal(new Version(expected), new TabletDetector().GetTargetVersion(type, location, registry));
