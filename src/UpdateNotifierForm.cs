@@ -327,14 +327,17 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
         if (!File.Exists(this.installerPath))
         {
             MessageBox.Show(string.Format("{0} not found.", Path.GetFileName(this.installerPath)));
+            return;
         }
 
         try
         {
-            Process process = new Process();
-            ProcessStartInfo processStartInfo = new ProcessStartInfo(this.installerPath);
-            process.StartInfo = processStartInfo;
-            process.Start();
+            using (Process process = new Process())
+            {
+                ProcessStartInfo processStartInfo = new ProcessStartInfo(this.installerPath);
+                process.StartInfo = processStartInfo;
+                process.Start();
+            }
         }
         catch (Win32Exception)
         {
@@ -362,7 +365,12 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
     }
     private void OnNotifyIconDoubleClick(object sender, EventArgs e)
     {
-        this.RunInstaller();
+        // After a left click the running click timer's tick runs the installer, so it is not
+        // started here as well.
+        if (!this.clickTimer.Enabled)
+        {
+            this.RunInstaller();
+        }
     }
     private void OnClickTimerTick(object sender, EventArgs e)
     {

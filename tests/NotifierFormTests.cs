@@ -91,23 +91,30 @@ public class NotifierFormTests
     }
 
     [Fact]
-    public void DoubleClickOnTheIconStartsTheInstaller()
+    public void DoubleClickOnTheIconStartsTheInstallerOnce()
     {
         string installer = Path.Combine(Path.GetTempPath(), "notifier-installer.sh");
         string marker = installer + ".ran";
         File.Delete(marker);
-        File.WriteAllText(installer, "#!/bin/sh\ntouch '" + marker + "'\n");
+        File.WriteAllText(installer, "#!/bin/sh\necho ran >> '" + marker + "'\n");
         Process.Start("chmod", "+x " + installer).WaitForExit();
         var notifier = new RunningNotifier();
         notifier.SetField("installerPath", installer);
 
+        // The icon's events for a double-click, in the order the tray raises them.
+        var left = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
+        notifier.Raise("OnNotifyIconMouseDown", left);
+        notifier.Raise("OnNotifyIconMouseClick", left);
         notifier.Raise("OnNotifyIconDoubleClick");
+        notifier.Raise("OnNotifyIconMouseDown", left);
 
         for (int i = 0; i < 100 && !File.Exists(marker); i++)
         {
             System.Threading.Thread.Sleep(100);
         }
-        Assert.True(File.Exists(marker));
+        // Past the click timer's 550 ms.
+        System.Threading.Thread.Sleep(2000);
+        Assert.Equal(new[] { "ran" }, File.ReadAllLines(marker));
         notifier.ClickMenu("exitToolStripMenuItem");
         Assert.True(notifier.HasEnded(20000));
     }

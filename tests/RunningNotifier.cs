@@ -62,11 +62,11 @@ internal sealed class RunningNotifier
         typeof(UpdateNotifierForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.form, value);
     }
 
-    /// <summary>Calls one of the form's event handlers (the timer tick, the icon's double-click) and waits for it.</summary>
-    public void Raise(string handler)
+    /// <summary>Calls one of the form's event handlers (the timer tick, the icon's mouse events) and waits for it.</summary>
+    public void Raise(string handler, EventArgs args = null)
     {
         MethodInfo method = typeof(UpdateNotifierForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
-        this.form.Invoke((Action)(() => method.Invoke(this.form, new object[] { null, EventArgs.Empty })));
+        this.form.Invoke((Action)(() => method.Invoke(this.form, new object[] { null, args ?? EventArgs.Empty })));
     }
 
     /// <summary>Clicks an item of the tray icon's menu, on the form's thread.</summary>
