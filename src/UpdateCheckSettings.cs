@@ -86,6 +86,7 @@ public class UpdateCheckSettings
             catch (NullReferenceException)
             {
                 // this happens when the value is not already present.
+                registryKey.Close();
                 registryKey = GetOrCreateNotifierRegistryKey(true);
                 registryKey.SetValue("LastCheckTicks", lastCheckTicks, RegistryValueKind.QWord);
             }
@@ -153,6 +154,7 @@ public class UpdateCheckSettings
             RegistryKey registryKey = GetOrCreateNotifierRegistryKey(false);
             if (registryKey.GetValue(CheckIntervalInDaysKeyName) == null)
             {
+                registryKey.Close();
                 registryKey = GetOrCreateNotifierRegistryKey(true);
                 registryKey.SetValue(CheckIntervalInDaysKeyName, value, RegistryValueKind.DWord);
             }

@@ -62,15 +62,15 @@ internal class UpdateInstaller
 
 		bool isFirstAppInstance;
 
-		// The initial-ownership flag makes the creator hold the mutex at once; a second process
+		// The creator takes the mutex once, in WaitOne below, and releases it once; a second process
 		// gets isFirstAppInstance false and exits without showing a window.
-		s_singleAppMutex = new Mutex(true, MutexId, out isFirstAppInstance);
+		s_singleAppMutex = new Mutex(false, MutexId, out isFirstAppInstance);
 
 		try
 		{
 			if (isFirstAppInstance)
 			{
-				// We own the mutex now: as we created it.
+				// We created the mutex, so it is free to take.
 				if (s_singleAppMutex.WaitOne(TimeSpan.Zero, true))
 				{
 					System.Windows.Forms.Application.EnableVisualStyles();
