@@ -11,7 +11,7 @@ public class LicenseManager2 : IVersionProbe
 {
 	public bool ComponentsFound;
 	public Dictionary<string, LicenseManager2.ComponentInfo> Components = new Dictionary<string, LicenseManager2.ComponentInfo>(10);
-	private string _SerialNumber = string.Empty;
+	private string _serialNumber = string.Empty;
 	private string _deviceType = string.Empty;
 	private string _deviceTypeDisplayName = string.Empty;
 	private string _licensingMethod = string.Empty;
@@ -43,7 +43,7 @@ public class LicenseManager2 : IVersionProbe
 
 		string prefix;
 
-		_SerialNumber = string.Empty;
+		_serialNumber = string.Empty;
 		_deviceType = string.Empty;
 		_deviceTypeDisplayName = string.Empty;
 		Components.Clear();
@@ -55,13 +55,13 @@ public class LicenseManager2 : IVersionProbe
 
 		// Make a copy of the installer data 
 
-		_SerialNumber = registryKey.GetValue("SerialNumber") as string;
+		_serialNumber = registryKey.GetValue("SerialNumber") as string;
 		_deviceType = registryKey.GetValue("DeviceType") as string;
 		_deviceTypeDisplayName = registryKey.GetValue("DeviceTypeDisplayName") as string;
 
 		// Without SerialNumber and DeviceType no components are read; DeviceTypeDisplayName is
 		// optional.
-		if (_SerialNumber == null || _deviceType == null)
+		if (_serialNumber == null || _deviceType == null)
 			return;
 		prefix = InstallerDataRegistryKeyPath + "\\Components";
 		registryKey = Registry.CurrentUser.OpenSubKey(prefix);
@@ -101,7 +101,7 @@ public class LicenseManager2 : IVersionProbe
 
 	public string SerialNumber
 	{
-		get { return _SerialNumber; }
+		get { return _serialNumber; }
 	}
 
 	public string HardwareCode

@@ -45,7 +45,7 @@ public class ProductCheck
 
     public void ClearInstalls()
     {
-        // Cleared first so HasUpdates reports false until a new response is loaded.
+        // Cleared first so IsUpToDate reports false until a new response is loaded.
         this.m_Initialised = false;
 
         foreach (string key in this.m_LatestRequiredTree.Keys)
@@ -62,7 +62,7 @@ public class ProductCheck
             throw new Brimeto.IMNotifier.UserInfoException(FileLogger.LogType.ERROR, string.Format("Xml Error returned from updates check {0}", xmlProductNode.OwnerDocument.OuterXml));
         }
 
-        // Reset before loading so that if parsing throws, HasUpdates returns false rather than
+        // Reset before loading so that if parsing throws, IsUpToDate returns false rather than
         // reporting a half-filled result.
         this.m_Initialised = false;
 
@@ -76,7 +76,7 @@ public class ProductCheck
     /// True only when both path lists are empty and at least one applicable install was found; a
     /// product that has not loaded a response always gives false.
     /// </summary>
-    public bool HasUpdates()
+    public bool IsUpToDate()
     {
         if (!this.m_Initialised)
         {

@@ -54,10 +54,10 @@ public class UpdateChecker
             DeviceSlot[] slots = (DeviceSlot[])System.Enum.GetValues(typeof(DeviceSlot));
             for (int i = 0; i < slots.Length; ++i)
             {
-                DeviceSlot t = slots[i];
-                if (this.m_Devices[(int)t] is LicenseManager2)
+                DeviceSlot slot = slots[i];
+                if (this.m_Devices[(int)slot] is LicenseManager2)
                 {
-                    ((LicenseManager2)this.m_Devices[(int)t]).DeleteLicenseKey();
+                    ((LicenseManager2)this.m_Devices[(int)slot]).DeleteLicenseKey();
                 }
             }
         }
@@ -141,28 +141,28 @@ public class UpdateChecker
         DeviceSlot[] slots = (DeviceSlot[])System.Enum.GetValues(typeof(DeviceSlot));
         for (int i = 0; i < slots.Length; i++)
         {
-            DeviceSlot t = slots[i];
+            DeviceSlot slot = slots[i];
 
-            if (this.m_Devices[(int)t] is LicenseManager2)
+            if (this.m_Devices[(int)slot] is LicenseManager2)
             {
-                ((LicenseManager2)this.m_Devices[(int)t]).Dispose();
+                ((LicenseManager2)this.m_Devices[(int)slot]).Dispose();
             }
         }
     }
 
     /// <summary>
-    /// With no products loaded this returns true; otherwise every product must report HasUpdates.
+    /// With no products loaded this returns true; otherwise every product must report IsUpToDate.
     /// </summary>
     public bool AllChecksSucceeded()
     {
-        bool includeOptionalProducts = true;
+        bool allSucceeded = true;
 
         foreach (ProductCheck product in this.m_Products)
         {
-            includeOptionalProducts = includeOptionalProducts && product.HasUpdates();
+            allSucceeded = allSucceeded && product.IsUpToDate();
         }
 
-        return includeOptionalProducts;
+        return allSucceeded;
     }
 
     public void LoadChecks(System.Xml.XmlDocument xmlDoc)

@@ -22,27 +22,27 @@ internal class UpdateInstaller
 	public static string InstallerApplicationName { get => s_installerApplicationName; set => s_installerApplicationName = value; }
 	public static string NotifierTitle { get => s_notifierTitle; set => s_notifierTitle = value; }
 
-	private static bool IsInitialized(out string firstDataFile)
+	private static bool IsInitialized(out string missingSetting)
 	{
-		firstDataFile = "";
+		missingSetting = "";
 		if (string.IsNullOrEmpty(CompanyName))
 		{
-			firstDataFile = "BrimetoCompanyName";
+			missingSetting = "BrimetoCompanyName";
 			return false;
 		}
 		if (string.IsNullOrEmpty(MutexId))
 		{
-			firstDataFile = "MutexID";
+			missingSetting = "MutexID";
 			return false;
 		}
 		if (string.IsNullOrEmpty(UpdatesServer))
 		{
-			firstDataFile = "UpdatesServer";
+			missingSetting = "UpdatesServer";
 			return false;
 		}
 		if (string.IsNullOrEmpty(InstallerApplicationName))
 		{
-			firstDataFile = "InstallerApplicationName";
+			missingSetting = "InstallerApplicationName";
 			return false;
 		}
 		return true;
@@ -51,12 +51,12 @@ internal class UpdateInstaller
 
 	public static void RunInstaller()
 	{
-		string firstDataFile;
+		string missingSetting;
 		// Checks in a fixed order and reports only the first missing setting; InstallerPath is not
 		// required, so an empty one yields a path with a double separator.
-		if (!IsInitialized(out firstDataFile))
+		if (!IsInitialized(out missingSetting))
 		{
-			UserMessages.ShowMessageBoxError(string.Format("'{0}' is not specified", firstDataFile), InstallerApplicationName);
+			UserMessages.ShowMessageBoxError(string.Format("'{0}' is not specified", missingSetting), InstallerApplicationName);
 			return; 
 		}
 
