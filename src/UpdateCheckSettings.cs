@@ -72,14 +72,13 @@ public class UpdateCheckSettings
             #region local-function
             // Default when the value is absent: now minus 365 days in UTC ticks, so the next check
             // is always due.
-            long GetUTCDateInDays(int daysAgo) {
-                DateTime time = DateTime.UtcNow.AddDays(-1 * daysAgo);
-                return time.Ticks;
+            long GetUtcTicksDaysAgo(int daysAgo) {
+                return DateTime.UtcNow.AddDays(-daysAgo).Ticks;
             }
 
             #endregion
             RegistryKey registryKey = GetOrCreateNotifierRegistryKey(false);
-            long lastCheckTicks = GetUTCDateInDays(365);
+            long lastCheckTicks = GetUtcTicksDaysAgo(365);
             // A missing value returns null and the unboxing cast throws NullReferenceException,
             // which is how absence is detected; the default is then persisted.
             try { lastCheckTicks = (long)registryKey.GetValue("LastCheckTicks") ; }
@@ -107,7 +106,7 @@ public class UpdateCheckSettings
         {
             // Default when the value is missing is 3600 seconds (one hour) and IsEnabled stays
             // false.
-            int checkFrequencyInMinutes = this.SecondsPerHour;
+            int checkInterval = this.SecondsPerHour;
 
             IsEnabled = false;
 
@@ -118,17 +117,17 @@ public class UpdateCheckSettings
                 // IsEnabled becomes true only when CheckIntervalInMinutes exists. Values 0 or
                 // above 60 fall back to 3 minutes, so 90 gives 180 seconds and 15 gives 900;
                 // negative values pass through.
-                checkFrequencyInMinutes = (int)registryKey.GetValue("CheckIntervalInMinutes");
+                checkInterval = (int)registryKey.GetValue("CheckIntervalInMinutes");
                 IsEnabled = true;
-                if (checkFrequencyInMinutes == 0 || checkFrequencyInMinutes > 60)
-                    checkFrequencyInMinutes = 3;
-                checkFrequencyInMinutes *= SecondsPerMinute;       // must return result in seconds/ not minutes
+                if (checkInterval == 0 || checkInterval > 60)
+                    checkInterval = 3;
+                checkInterval *= SecondsPerMinute;       // must return result in seconds/ not minutes
             }
             catch (NullReferenceException) { }
 
             registryKey.Close();
 
-            return checkFrequencyInMinutes;
+            return checkInterval;
         }
     }
 
@@ -138,16 +137,16 @@ public class UpdateCheckSettings
         {
             RegistryKey registryKey = GetOrCreateNotifierRegistryKey(false);
 
-            int SecondsInDays = DefaultCheckIntervalInDays;
+            int checkIntervalInDays = DefaultCheckIntervalInDays;
             try
             {
                 // A missing value leaves the default of 7; a value stored with a non-DWORD kind
                 // makes the cast throw InvalidCastException, which is not caught.
-                SecondsInDays = (int)registryKey.GetValue(CheckIntervalInDaysKeyName);
+                checkIntervalInDays = (int)registryKey.GetValue(CheckIntervalInDaysKeyName);
             }
             catch (NullReferenceException) { }
             registryKey.Close();
-            return SecondsInDays;
+            return checkIntervalInDays;
         }
         private set
         {
