@@ -53,7 +53,7 @@ public class UpdateItem : IComparable
         string targetType = string.Empty;
         string targetRegistryBasedKey = string.Empty;
 
-        XmlNodeList propertyTargetNodes = default(XmlNodeList);
+        XmlNodeList propertyTargetNodes;
 
         XmlNode stnNode = node.SelectSingleNode("system_tray_notification");
         
@@ -96,18 +96,15 @@ public class UpdateItem : IComparable
             this.ReleaseVersion = new Version(versionNode.InnerText);
         }
 
-        targetValue = "";
-        targetType = "";
-        targetRegistryBasedKey = "";
         propertyTargetNodes = node.SelectNodes("target_version_location");
         if ((propertyTargetNodes != null) && (propertyTargetNodes.Count > 0))
         {
             // Only the first location node is used; further ones are ignored.
             XmlNode targetNode = propertyTargetNodes[0];
 
-            XmlAttribute targetNodeTypeAttribute = propertyTargetNodes[0].Attributes["type"];
+            XmlAttribute targetNodeTypeAttribute = targetNode.Attributes["type"];
 
-            XmlAttribute targetNodeRegistryAttribute = propertyTargetNodes[0].Attributes["registry"];
+            XmlAttribute targetNodeRegistryAttribute = targetNode.Attributes["registry"];
 
             if (targetNode != null)
             {
@@ -134,10 +131,8 @@ public class UpdateItem : IComparable
     {
         // Comparison is by priority alone; equal priorities compare as 0, leaving their order to
         // List.Sort.
-        UpdateItem anothervd = o as UpdateItem;
+        UpdateItem other = o as UpdateItem;
 
-        int compareValue = this.Priority;
-
-        return compareValue.CompareTo(anothervd.Priority);
+        return this.Priority.CompareTo(other.Priority);
     }
 }

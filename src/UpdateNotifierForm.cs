@@ -159,12 +159,9 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
             return;
         }
 
-        DateTime now = DateTime.Now;
-        this.settings.LastCheckTime = now.Ticks;
-        now = DateTime.Now;
-        this.settings.LastCheckText = now.ToString(CultureInfo.InvariantCulture);
-        DateTime utcNow = DateTime.UtcNow;
-        this.settings.LastCheckUtc = utcNow.ToString(CultureInfo.InvariantCulture);
+        this.settings.LastCheckTime = DateTime.Now.Ticks;
+        this.settings.LastCheckText = DateTime.Now.ToString(CultureInfo.InvariantCulture);
+        this.settings.LastCheckUtc = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
         this.isCheckInProgress = false;
     }
     private void OnDownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
@@ -229,7 +226,6 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
             {
                 entitledPackages = this.updateChecker.GetEntitledPackages();
                 serverPackages = this.updateChecker.GetServerPackages();
-                message = "";
                 // Entitled and server packages are paired by list position, which only makes sense
                 // when both lists have the same length. Otherwise a generic message is used.
                 if (entitledPackages.Count != serverPackages.Count)
@@ -272,8 +268,7 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
             // Integer division, so 90 seconds shows as 1 minute.
             stringBuilder.Append(string.Format("\n Next check in Minutes: {0}", this.settings.CheckIntervalInSeconds / 60));
             DateTime lastCheck = new DateTime(this.settings.LastCheckTime);
-            string lastCheckText = lastCheck.ToString(CultureInfo.InvariantCulture);
-            stringBuilder.Append(string.Format("\n Last check: {0}", lastCheckText));
+            stringBuilder.Append(string.Format("\n Last check: {0}", lastCheck.ToString(CultureInfo.InvariantCulture)));
             stringBuilder.Append("\n");
             this.notifyIcon.ShowBalloonTip(30000, CommandLineArguments.ApplicationName(), stringBuilder.ToString(), ToolTipIcon.Info);
         }
@@ -282,16 +277,14 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
             FileLogger.Write(ex.Severity, ex.Message);
             if (this.isManualCheck)
             {
-                string errorText = ex.Message;
-                this.notifyIcon.ShowBalloonTip(30000, CommandLineArguments.ApplicationName(), errorText, ToolTipIcon.Info);
+                this.notifyIcon.ShowBalloonTip(30000, CommandLineArguments.ApplicationName(), ex.Message, ToolTipIcon.Info);
             }
         }
         catch (Exception ex2)
         {
             if (this.isManualCheck)
             {
-                string errorText = ex2.Message;
-                this.notifyIcon.ShowBalloonTip(30000, CommandLineArguments.ApplicationName(), errorText, ToolTipIcon.Info);
+                this.notifyIcon.ShowBalloonTip(30000, CommandLineArguments.ApplicationName(), ex2.Message, ToolTipIcon.Info);
             }
 
             FileLogger.Write(FileLogger.LogType.ERROR, ex2.Message);
@@ -310,12 +303,11 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
     }
     private void ShowUpdateBalloons(string header, string footer, List<UpdateItem> items)
     {
-        StringBuilder stringBuilder = null;
         // One balloon is shown per distinct TrayNotification, even when several items share that
         // text with different versions.
         foreach (string product in items.Select(item => item.TrayNotification).Distinct())
         {
-            stringBuilder = new StringBuilder();
+            StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(header);
             stringBuilder.Append(string.Format("{0} {1}\n", this.bullet, product));
             stringBuilder.Append(footer);
@@ -334,8 +326,7 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
         {
             using (Process process = new Process())
             {
-                ProcessStartInfo processStartInfo = new ProcessStartInfo(this.installerPath);
-                process.StartInfo = processStartInfo;
+                process.StartInfo = new ProcessStartInfo(this.installerPath);
                 process.Start();
             }
         }
@@ -344,8 +335,7 @@ public class UpdateNotifierForm : System.Windows.Forms.Form
         }
         catch (Exception ex)
         {
-            string text = "SerialNumber Exception: " + ex.Message;
-            FileLogger.Write(FileLogger.LogType.ERROR, text);
+            FileLogger.Write(FileLogger.LogType.ERROR, "SerialNumber Exception: " + ex.Message);
         }
     }
     private void OnFormLoad(object sender, EventArgs e)
